@@ -20,10 +20,12 @@ internal sealed class Runner : MonoBehaviour
         if (nm != _session)
         {
             _session = nm;
-            if (nm != null)
+            if (nm != null) Net.Start(nm);
+            if (nm != null && nm.IsServer)
             {
-                Net.Start(nm);
-                if (nm.IsServer) Host.OnSessionStart();
+                Host.OnSessionStart();
+                // A player who hosts next sells at its own price, not at the last host's.
+                Store.ApplyPrice(Plugin.Price.Value);
             }
         }
         if (nm != null && nm.IsServer) Host.Tick();
