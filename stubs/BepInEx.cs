@@ -50,7 +50,6 @@ namespace BepInEx.Bootstrap
         private static GameObject _manager;
         private static readonly ManualLogSource Log = new("BepInEx");
 
-        /// <summary>Loads the plug-ins of each DLL in turn; one already loaded is skipped.</summary>
         public static void Load(params string[] paths)
         {
             if (_manager == null)

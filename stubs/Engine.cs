@@ -20,14 +20,14 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new(0, 0, 0);
-        public static Vector3 one => new(1, 1, 1);
-        public static Vector3 up => new(0, 1, 0);
-        public static Vector3 down => new(0, -1, 0);
-        public static Vector3 right => new(1, 0, 0);
-        public static Vector3 left => new(-1, 0, 0);
-        public static Vector3 forward => new(0, 0, 1);
-        public static Vector3 back => new(0, 0, -1);
+        public static readonly Vector3 zero = new(0, 0, 0);
+        public static readonly Vector3 one = new(1, 1, 1);
+        public static readonly Vector3 up = new(0, 1, 0);
+        public static readonly Vector3 down = new(0, -1, 0);
+        public static readonly Vector3 right = new(1, 0, 0);
+        public static readonly Vector3 left = new(-1, 0, 0);
+        public static readonly Vector3 forward = new(0, 0, 1);
+        public static readonly Vector3 back = new(0, 0, -1);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
@@ -57,14 +57,13 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static Quaternion identity => new(0, 0, 0, 1);
+        public static readonly Quaternion identity = new(0, 0, 0, 1);
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             float h = angle * Mathf.Deg2Rad / 2f, s = (float)Math.Sin(h);
             axis = axis.normalized;
             return new(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
         }
-        // Unity's order: z first, then x, then y.
         public static Quaternion Euler(float x, float y, float z)
             => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
@@ -110,8 +109,8 @@ namespace UnityEngine
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static Color white => new(1, 1, 1);
-        public static Color black => new(0, 0, 0);
+        public static readonly Color white = new(1, 1, 1);
+        public static readonly Color black = new(0, 0, 0);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -318,7 +317,6 @@ namespace Stubs
     using UnityEngine;
     using UnityEngine.InputSystem;
 
-    /// <summary>The engine's frame loop, and scene changes.</summary>
     public static class Engine
     {
         public const float Dt = 0.02f;
@@ -342,7 +340,6 @@ namespace Stubs
 
         public static void Run(float seconds) => Step(Mathf.Max(1, Mathf.RoundToInt(seconds / Dt)));
 
-        /// <summary>Loading a scene destroys every object in the old one but those kept.</summary>
         public static void NewScene()
         {
             foreach (var go in Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.kept).ToList())

@@ -124,7 +124,6 @@ public class StartOfRound : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    /// <summary>A new crew's ship: nothing bought yet; LethalLib's items join the list here.</summary>
     private void Start()
     {
         LethalLib.Modules.Unlockables.AddToShip(this);
@@ -166,7 +165,6 @@ public class TerminalNode : ScriptableObject
 public class TerminalNodesList : ScriptableObject
 {
     public TerminalKeyword[] allKeywords;
-    /// <summary>0: no such word; 1: too few credits.</summary>
     public TerminalNode[] specialNodes;
 }
 
@@ -177,7 +175,6 @@ public class Terminal : MonoBehaviour
     public TerminalNodesList terminalNodes;
     public TerminalNode currentNode;
 
-    /// <summary>The player types a sentence and presses enter.</summary>
     public void Type(string sentence)
     {
         StartOfRound.Instance.localPlayerController.inTerminalMenu = true;

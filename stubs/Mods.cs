@@ -40,7 +40,6 @@ namespace LethalLib.Modules
             foreach (var r in Registered.Where(r => r.item == unlockable)) r.prompt.itemCost = r.bought.itemCost = price;
         }
 
-        /// <summary>The ship starts: each item joins its list, its prompt taking the words of the game's own.</summary>
         internal static void AddToShip(StartOfRound sor)
         {
             var words = Resources.FindObjectsOfTypeAll<TerminalNode>().First(n => n.isConfirmationNode && n.shipUnlockableID >= 0).terminalOptions;
@@ -82,7 +81,6 @@ namespace ModMenu
         public static void Setting(string tab, ConfigEntryBase entry, string label, bool hostOnly = false, string why = null)
             => Rows.Add(new Row { tab = tab, label = label, entry = entry, host = hostOnly, why = why, tuning = _tuning });
 
-        /// <summary>Rows added inside sit apart, under the tab's tuning.</summary>
         public static void Tuning(Action rows)
         {
             _tuning = true;
@@ -103,7 +101,6 @@ namespace ModMenu
                + (r.entry != null ? " = " + r.entry.GetSerializedValue() : r.state != null ? (r.state() ? " [on]" : " [off]") : "")
                + (Refused(r) is string why ? $" (disabled: {why})" : "");
 
-        /// <summary>Presses a button or a toggle; says what it did, or why it can't.</summary>
         public static string Press(string label)
         {
             var r = Find(label);
@@ -131,7 +128,6 @@ namespace NewShip
     {
         public static GameObject Instance { get; private set; }
 
-        /// <summary>Fits a hull over the ship whose roof stands this high.</summary>
         public static GameObject Fit(string name, float roofHeight)
         {
             if (Instance) UnityEngine.Object.Destroy(Instance);
@@ -150,7 +146,6 @@ namespace Dawn.Internal
     {
         public static readonly List<string> Saved = new();
 
-        /// <summary>Saves the spawned object of every unlocked item; one with no entry throws.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SaveAllUnlockables()
         {

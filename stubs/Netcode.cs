@@ -40,7 +40,6 @@ namespace Unity.Netcode
         public static NetworkManager StartClient(ulong clientId)
             => Singleton = new NetworkManager { IsClient = true, IsListening = true, LocalClientId = clientId };
 
-        /// <summary>Another player joins the host.</summary>
         public void Connect(ulong clientId)
         {
             ConnectedClientsIds.Add(clientId);
@@ -60,7 +59,6 @@ namespace Unity.Netcode
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => Sent.Add((name, clientId, messageStream.ToArray()));
 
-        /// <summary>A message that another machine sent to this one.</summary>
         public void Receive(string name, ulong senderClientId, byte[] bytes)
         {
             if (_handlers.TryGetValue(name, out var handler)) handler(senderClientId, new FastBufferReader(bytes));

@@ -83,7 +83,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode;
         public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
 
-        /// <summary>The world box around the mesh's own bounds.</summary>
         public Bounds bounds
         {
             get
@@ -176,7 +175,6 @@ namespace UnityEngine
             {
                 if (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 if ((layerMask & 1 << box.gameObject.layer) == 0) continue;
-                // In the box's own space the ray keeps its parameter, so the slab test gives world distances.
                 var t = box.transform;
                 var o = t.InverseTransformPoint(origin);
                 var d = t.InverseTransformPoint(origin + direction) - o;
@@ -193,7 +191,6 @@ namespace UnityEngine
                     if (Math.Min(t1, t2) > near) { near = Math.Min(t1, t2); axis = a * 2 + (t1 < t2 ? 0 : 1); }
                     far = Math.Min(far, Math.Max(t1, t2));
                 }
-                // A ray that starts inside a collider doesn't hit it.
                 if (miss || near > far || near < 0f || near > maxDistance || near >= hitInfo.distance) continue;
                 var n = new Vector3(axis / 2 == 0 ? 1 : 0, axis / 2 == 1 ? 1 : 0, axis / 2 == 2 ? 1 : 0) * (axis % 2 == 0 ? -1f : 1f);
                 hitInfo = new RaycastHit { point = origin + direction * near, normal = (t.rotation * n).normalized, distance = near, collider = box };
@@ -244,7 +241,6 @@ namespace UnityEngine.InputSystem
         private static readonly List<ButtonControl> All = new();
         public bool isPressed, wasPressedThisFrame;
         public ButtonControl() { All.Add(this); }
-        /// <summary>The host's part presses and lets go.</summary>
         public void Set(bool down) { wasPressedThisFrame = down && !isPressed; isPressed = down; }
         internal static void EndFrame()
         {

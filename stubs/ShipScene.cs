@@ -36,7 +36,6 @@ namespace Stubs
         private static TerminalNode Node(string text, int unlockable = -1, int cost = 0)
             => new() { displayText = text, clearPreviousText = true, shipUnlockableID = unlockable, itemCost = cost };
 
-        /// <summary>The ship in orbit: 6 wide, 8 long, its roof 4 up, on open ground.</summary>
         public static void Load()
         {
             Engine.NewScene();
@@ -93,7 +92,6 @@ namespace Stubs
             sor.localPlayerController = player;
         }
 
-        /// <summary>A stunnable monster outside, standing at this point.</summary>
         public static EnemyAI Monster(string name, Vector3 at)
         {
             var e = Make<EnemyAI>(name);
@@ -108,7 +106,6 @@ namespace Stubs
             return e;
         }
 
-        /// <summary>This machine hosts a session, landed, with two monsters out in front of the ship.</summary>
         public static NetworkManager HostSession()
         {
             var nm = NetworkManager.StartHost();
