@@ -53,14 +53,20 @@ internal static class Net
     {
         NetworkManager nm = NM;
         if (nm == null || !nm.IsServer) return;
-        foreach (ulong id in nm.ConnectedClientsIds)
-            if (id != nm.LocalClientId) SendState(id);
+        using FastBufferWriter w = StateWriter();
+        ToPlayers(StateMsg, w);
     }
 
     private static void SendState(ulong to)
     {
+        using FastBufferWriter w = StateWriter();
+        NM.CustomMessagingManager.SendNamedMessage(StateMsg, to, w);
+    }
+
+    private static FastBufferWriter StateWriter()
+    {
         TurretState s = Host.State;
-        using var w = new FastBufferWriter(64, Allocator.Temp);
+        var w = new FastBufferWriter(64, Allocator.Temp);
         w.WriteValueSafe(s.Yaw);
         w.WriteValueSafe(s.Pitch);
         w.WriteValueSafe(s.Light);
@@ -70,7 +76,7 @@ internal static class Net
         w.WriteValueSafe(s.Operator);
         w.WriteValueSafe(Plugin.LightRange.Value);
         w.WriteValueSafe(Store.CurrentPrice);
-        NM.CustomMessagingManager.SendNamedMessage(StateMsg, to, w);
+        return w;
     }
 
     private static void OnState(ulong sender, FastBufferReader r)
