@@ -317,12 +317,14 @@ internal static class Turret
         GameObject root = new("ShipTurret.Arc");
         const float dur = 0.32f;
         System.Collections.Generic.List<LineRenderer> lines = new();
+        System.Collections.Generic.List<Material> mats = new();
         for (int k = 0; k < 3; k++)
         {
             GameObject go = new("Bolt" + k);
             go.transform.SetParent(root.transform, false);
             LineRenderer lr = go.AddComponent<LineRenderer>();
             lr.sharedMaterial = ArcMaterial(k == 0 ? new Color(0.85f, 0.95f, 1f) : new Color(0.35f, 0.65f, 1f));
+            mats.Add(lr.sharedMaterial);
             lr.widthMultiplier = k == 0 ? 0.07f : 0.035f;
             lr.positionCount = 18;
             lr.useWorldSpace = true;
@@ -357,6 +359,8 @@ internal static class Turret
             yield return null;
         }
         if (root != null) Object.Destroy(root);
+        // The bolts' material copies outlive the root, so they are freed here too.
+        foreach (Material m in mats) if (m != null) Object.Destroy(m);
     }
 
     private static void Jag(LineRenderer lr, Vector3 a, Vector3 b, float amp)

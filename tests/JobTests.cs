@@ -117,14 +117,18 @@ public class JobTests
         float heat = Host.State.Heat;
 
         Game.Start(host: false);
+        Game.Unlock();
         Host.State = new TurretState();
         var twin = ShipScene.Monster("Baboon hawk", Vector3.zero);
         twin.NetworkObjectId = hawk.NetworkObjectId;
         Net.NM.CustomMessagingManager.Receive("ShipTurret.State", 0, state);
+        int materials = Resources.FindObjectsOfTypeAll<Material>().Length;
         Net.NM.CustomMessagingManager.Receive("ShipTurret.Zap", 0, zap.bytes);
         Assert.Equal((yaw, 1ul), (Host.State.Yaw, Host.State.Operator));
         Assert.InRange(Host.State.Heat, heat, heat + 1f);
         Assert.Equal(Plugin.ArcStun.Value, twin.stunNormalizedTimer);
+        Engine.Run(0.5f);
+        Assert.Equal(materials, Resources.FindObjectsOfTypeAll<Material>().Length);
     }
 
     [Fact]
