@@ -1,4 +1,3 @@
-using BepInEx.Bootstrap;
 using UnityEngine;
 
 namespace ShipTurret;

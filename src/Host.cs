@@ -1,10 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using GameNetcodeStuff;
 using UnityEngine;
-using Unity.Netcode;
 
 namespace ShipTurret;
 

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Linq;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
@@ -156,7 +155,7 @@ internal static class Turret
 
         // The turret's own parts and loose grabbable items are left out so they do not stretch the
         // bounds.
-        System.Collections.Generic.List<MeshRenderer> rs = ((Component)(hull ? hull.transform : ship))
+        System.Collections.Generic.List<MeshRenderer> rs = (hull ? hull.transform : ship)
             .GetComponentsInChildren<MeshRenderer>(false)
             .Where(r => r.enabled && !r.transform.IsChildOf(Root.transform)
              && r.GetComponentInParent<GrabbableObject>() == null)
