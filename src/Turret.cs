@@ -61,13 +61,13 @@ internal static class Turret
 
         Root = new GameObject("ShipTurret");
         Root.transform.SetParent(sor.elevatorTransform, false);
-        Root.transform.localScale = Vector3.one * 1.3f;
+        Root.transform.localScale = Vector3.one * Art.Scale;
 
         // Bolt-down base, then a yaw column, then the head that pitches. The spotlight lens hangs
         // off the head so it points where the mouse points.
         Part("Base", Root.transform, Vector3.zero, body);
-        _yaw = Part("Yaw", Root.transform, new Vector3(0f, 0.4f, 0f), body);
-        _head = Part("Head", _yaw, new Vector3(0f, 0.42f, 0f), body);
+        _yaw = Part("Yaw", Root.transform, new Vector3(0f, Art.BaseTop, 0f), body);
+        _head = Part("Head", _yaw, new Vector3(0f, Art.Axle, 0f), body);
         Part("Lens", _head, Vector3.zero, _lensMat);
         Part("Coil", _head, Vector3.zero, _coilMat);
 
@@ -80,7 +80,7 @@ internal static class Turret
             bulb.transform.localRotation = Quaternion.identity;
             // The parent chain is scaled by 1.3. Dividing by it keeps the copied bulb and its beam
             // at flashlight size.
-            bulb.transform.localScale = Vector3.one / 1.3f;   // keep the beam to world scale
+            bulb.transform.localScale = Vector3.one / Art.Scale;   // keep the beam to world scale
             _beam = bulb.GetComponent<Light>();
             _beamCandela = pro.flashlightBulb.intensity;
             ApplyBeam();
@@ -171,10 +171,10 @@ internal static class Turret
 
         Vector3 spot = Vector3.zero;
         float score = float.MinValue;
-        const float clearance = 0.7f;
+        const float clearance = Art.SweepRadius;
         // This is measured in world units from just above the hit point. The upward ray must
         // travel this far without a hit.
-        const float headroom = 1.456f;    // the turret's height at its scale, plus head room
+        const float headroom = Art.Height * Art.Scale;    // the turret's height at its scale
         int layers = sor.collidersAndRoomMaskAndDefault;
         for (int ix = 0; ix < 25; ix++)
         for (int iz = 0; iz < 13; iz++)
@@ -220,7 +220,7 @@ internal static class Turret
     }
 
     /// <summary>Where the head pivots, in world space.</summary>
-    private static Vector3 HeadPivot => Root.transform.TransformPoint(new Vector3(0f, 0.40f + 0.42f, 0f));
+    private static Vector3 HeadPivot => Root.transform.TransformPoint(new Vector3(0f, Art.BaseTop + Art.Axle, 0f));
 
     private static Quaternion HeadRot(float yaw, float pitch) =>
         Root.transform.rotation * Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(-pitch, 0f, 0f);
@@ -231,11 +231,11 @@ internal static class Turret
         Quaternion q = HeadRot(yaw, pitch);
         // Art offsets are in unscaled mesh space, so they are multiplied by the root's 1.3 scale.
         // HeadPivot needs no factor because TransformPoint applies the scale.
-        muzzle = HeadPivot + q * (Art.Muzzle * 1.3f);
+        muzzle = HeadPivot + q * (Art.Muzzle * Art.Scale);
         dir = q * Vector3.forward;
     }
 
-    internal static Vector3 LensWorld(float yaw, float pitch) => HeadPivot + HeadRot(yaw, pitch) * (Art.LensFront * 1.3f);
+    internal static Vector3 LensWorld(float yaw, float pitch) => HeadPivot + HeadRot(yaw, pitch) * (Art.LensFront * Art.Scale);
 
     internal static void AimAt(Vector3 target, out float yaw, out float pitch)
     {
@@ -243,7 +243,7 @@ internal static class Turret
         yaw = Mathf.Repeat(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, 360f);
         // Yaw is kept in [0, 360) and pitch in [-30, 55]. A target 1 up and 1 ahead gives a pitch
         // of 45.
-        pitch = Mathf.Clamp(Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg, -30f, 55f);
+        pitch = Mathf.Clamp(Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg, Host.PitchMin, Host.PitchMax);
     }
 
     internal static Transform Head => _head;
