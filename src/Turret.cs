@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -155,12 +156,12 @@ internal static class Turret
 
         // The turret's own parts and loose grabbable items are left out so they do not stretch the
         // bounds.
-        System.Collections.Generic.List<MeshRenderer> rs = (hull ? hull.transform : ship)
+        List<MeshRenderer> rs = (hull ? hull.transform : ship)
             .GetComponentsInChildren<MeshRenderer>(false)
             .Where(r => r.enabled && !r.transform.IsChildOf(Root.transform)
              && r.GetComponentInParent<GrabbableObject>() == null)
             .ToList();
-        bool Mine(Transform dn) => dn.IsChildOf(ship) || (hull != null && dn.IsChildOf(hull.transform));
+        bool Mine(Transform t) => t.IsChildOf(ship) || (hull != null && t.IsChildOf(hull.transform));
         // With no renderers there are no bounds to search, so the turret sits 4 units above the
         // ship's origin.
         if (rs.Count == 0) { Root.transform.localPosition = Vector3.up * 4f; return; }
@@ -315,8 +316,8 @@ internal static class Turret
     {
         GameObject root = new("ShipTurret.Arc");
         const float dur = 0.32f;
-        System.Collections.Generic.List<LineRenderer> lines = new();
-        System.Collections.Generic.List<Material> mats = new();
+        List<LineRenderer> lines = new();
+        List<Material> mats = new();
         for (int k = 0; k < 3; k++)
         {
             GameObject go = new("Bolt" + k);
