@@ -37,10 +37,10 @@ internal static class Store
             hasBeenUnlockedByPlayer = false
         };
 
-        var info = _info = ScriptableObject.CreateInstance<TerminalNode>();
-        info.name             = "ShipTurretInfo";
-        info.clearPreviousText = true;
-        info.displayText      =
+        _info = ScriptableObject.CreateInstance<TerminalNode>();
+        _info.name             = "ShipTurretInfo";
+        _info.clearPreviousText = true;
+        _info.displayText      =
             "SHIP TURRET\n\n" +
             "A pan/tilt spotlight with an arc stunner, bolted to the ship's roof.\n\n" +
             "Type TURRET at this terminal to take the controls and look through its camera. " +
@@ -48,16 +48,16 @@ internal static class Store
             "stands. The arc recharges slowly and the turret overheats if it's fired too often.\n\n" +
             "It only works on monsters outside.\n\n";
 
-        var operate = _operate = ScriptableObject.CreateInstance<TerminalNode>();
-        operate.name             = "ShipTurretOperate";
-        operate.clearPreviousText = true;
-        operate.displayText      = "Linking to the ship turret...\n\n";
+        _operate = ScriptableObject.CreateInstance<TerminalNode>();
+        _operate.name             = "ShipTurretOperate";
+        _operate.clearPreviousText = true;
+        _operate.displayText      = "Linking to the ship turret...\n\n";
 
         Unlockables.RegisterUnlockable(_unlockable,
             StoreType.ShipUpgrade,
             null,
             null,
-            info, Plugin.Price.Value);
+            _info, Plugin.Price.Value);
     }
 
     /// <summary>
@@ -232,15 +232,15 @@ internal static class Store
 
         // No prompt for this item: borrow the words from one already made for
         // another item, so the page's own traffic still works.
-        var widgets = all.FirstOrDefault(n => n != null && n.shipUnlockableID >= 0 && n.shipUnlockableID != index
+        var donor = all.FirstOrDefault(n => n != null && n.shipUnlockableID >= 0 && n.shipUnlockableID != index
             && !n.buyUnlockable && n.isConfirmationNode && n.terminalOptions != null
             && n.terminalOptions.Any(o => o != null && o.noun != null && o.noun.word == "confirm")
             && n.terminalOptions.Any(o => o != null && o.noun != null && o.noun.word == "deny"));
-        if (widgets == null) return null;
+        if (donor == null) return null;
 
-        // First can't throw here, because widgets was picked for holding both words.
-        var confirm = widgets.terminalOptions.First(o => o.noun.word == "confirm");
-        var deny    = widgets.terminalOptions.First(o => o.noun.word == "deny");
+        // First can't throw here, because donor was picked for holding both words.
+        var confirm = donor.terminalOptions.First(o => o.noun.word == "confirm");
+        var deny    = donor.terminalOptions.First(o => o.noun.word == "deny");
 
         _confirm = ScriptableObject.CreateInstance<TerminalNode>();
         _confirm.name              = "ShipTurretBuyConfirm";
